@@ -1,0 +1,51 @@
+using System.Collections.Immutable;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+
+namespace DralaRel.Helper
+{
+    public class ApiHelper
+    {
+        private readonly HttpClient _client;
+
+        public ApiHelper(HttpClient client)
+        {
+            _client = client;
+        }
+
+        public async Task<string> GetAsync(string url, string token = "")
+        {
+            if (url.Contains("game_9w/launch"))
+            {
+                _client.DefaultRequestHeaders.Add("Origin", DralaRel.Models.Constants.GlobalConstants.BaseUrl);
+            }
+            if (_client.BaseAddress == null)
+            {
+                _client.BaseAddress = new Uri(DralaRel.Models.Constants.GlobalConstants.ApiUrl + "/v1/");
+            }
+            if (!string.IsNullOrEmpty(token))
+            {
+                _client.DefaultRequestHeaders.Authorization =
+                new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            }
+            var response = await _client.GetAsync(url);
+            var content = await response.Content.ReadAsStringAsync();
+            return content;
+        }
+        public async Task<string> PostAsync(string url, string data, string token = "")
+        {
+            if (_client.BaseAddress == null)
+            {
+                _client.BaseAddress = new Uri(DralaRel.Models.Constants.GlobalConstants.ApiUrl + "/v1/");
+            }
+            if (!string.IsNullOrEmpty(token))
+            {
+                _client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            }
+            var response = await _client.PostAsync(url, new StringContent(data, Encoding.UTF8, "application/json"));
+            var content = await response.Content.ReadAsStringAsync();
+            return content;
+        }
+    }
+}

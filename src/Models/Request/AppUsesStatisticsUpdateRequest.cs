@@ -1,0 +1,7 @@
+namespace DralaRel.Models.Request
+{
+    public class AppUsesStatisticsUpdateRequest
+    {
+        public string DeviceId { get; set; }
+    }
+}

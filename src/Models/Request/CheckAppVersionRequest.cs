@@ -1,0 +1,7 @@
+namespace DralaRel.Models.Request
+{
+    public class CheckAppVersionRequest
+    {
+        public string CurrentAppVersion { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+using CommunityToolkit.Maui.Alerts;
+using CommunityToolkit.Maui.Core;
+using Microsoft.Maui.Controls;
+using DralaRel.Models;
+using DralaRel.Platforms.Android.Helper.Implementation;
+using DralaRel.Platforms.Android.Receiver;
+
+namespace DralaRel.Pages;
+
+public partial class LandingPage : ContentPage
+{
+	private readonly bool _launchedViaIntent;
+	private readonly DeviceService _deviceService = new();
+	public LandingPage(bool launchedViaIntent = false)
+	{
+        InitializeComponent();
+		_launchedViaIntent = launchedViaIntent;
+    }
+
+    protected override async void OnAppearing()
+    {
+        if (_deviceService.IsDeviceConnectToInternet())
+        {
+			await Navigation.PushAsync(new Pages.BiometricsLogin(_launchedViaIntent));
+        }
+        else
+        {
+            await Navigation.PushAsync(new Pages.NoInternet());
+        }
+    }
+}
