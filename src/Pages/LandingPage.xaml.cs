@@ -3,7 +3,6 @@ using CommunityToolkit.Maui.Core;
 using Microsoft.Maui.Controls;
 using DralaRel.Models;
 using DralaRel.Platforms.Android.Helper.Implementation;
-using DralaRel.Platforms.Android.Receiver;
 
 namespace DralaRel.Pages;
 
