@@ -18,6 +18,7 @@ Phone.Boot(Option("--device", Path.Combine(stubs, "device.json")), Option("--dat
 AppDomain.CurrentDomain.ProcessExit += (_, _) => Phone.Show($"exit: {Environment.ExitCode}");
 
 MainActivity activity = null;
+var resumed = true;
 Phone.Looper.Dispatch(() =>
 {
     new MainApplication(IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer).OnCreate();
@@ -43,9 +44,15 @@ void HostEvent(string line)
     switch (name)
     {
         case "back": activity.OnBackPressed(); break;
-        case "pause": activity.PerformPause(); break;
-        case "resume": activity.PerformResume(); break;
-        case "intent": activity.PerformNewIntent(new Intent(Intent.ActionView, Uri.Parse(rest))); break;
+        case "pause": resumed = false; activity.PerformPause(); break;
+        case "resume": resumed = true; activity.PerformResume(); break;
+        case "intent":
+            // As Android delivers a new intent to a single-top activity: paused first, resumed after.
+            if (resumed) activity.PerformPause();
+            activity.PerformNewIntent(new Intent(Intent.ActionView, Uri.Parse(rest)));
+            activity.PerformResume();
+            resumed = true;
+            break;
         case "network": Phone.Settings.Online = rest == "on"; Phone.Show($"network: {(Phone.Settings.Online ? "on" : "off")}"); break;
         case "finger": Press($"finger {rest}"); break;
         case "tap": Tap(rest); break;

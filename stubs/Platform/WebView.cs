@@ -91,6 +91,11 @@ function __click(tagName, href, target, className) {
 
         public void EvaluateJavascript(string script, Action<string> callback)
         {
+            if (!Phone.Looper.IsOnThread)
+            {
+                Phone.Looper.Dispatch(() => EvaluateJavascript(script, callback));
+                return;
+            }
             string result;
             try
             {
