@@ -236,7 +236,7 @@ public class MainActivity : MauiAppCompatActivity
                     {
                         Application.Current?.Dispatcher.Dispatch(() =>
                         {
-                            Application.Current.MainPage = new NavigationPage(new MainPage(false,true));
+                            Application.Current.MainPage = new NavigationPage(new MainPage(false, launchViaIntent: true));
                         });
                     }
                     else

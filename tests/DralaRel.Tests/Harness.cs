@@ -86,8 +86,25 @@ public sealed class PhoneRun : IDisposable
 
     public void Send(string line) => _process.StandardInput.WriteLine(line);
 
-    public string SecureStorage(string key) =>
-        JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Data, "secure_storage.json"))).GetValueOrDefault(key);
+    /// <summary>A value in the app's secure storage, waiting up to the given time for it to be there.</summary>
+    public string SecureStorage(string key, int seconds = 0)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            try
+            {
+                var file = Path.Combine(Data, "secure_storage.json");
+                var value = File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)).GetValueOrDefault(key) : null;
+                if (value != null || DateTime.UtcNow > until)
+                {
+                    return value;
+                }
+            }
+            catch (JsonException) { }
+            Thread.Sleep(200);
+        }
+    }
 
     public void Dispose()
     {
