@@ -13,8 +13,8 @@ var records = Setting("RecordsDir", "records");
 var files = Setting("FilesDir", "files");
 Directory.CreateDirectory(records);
 var stateFile = Path.Combine(records, "refresh_tokens.json");
-// Refresh tokens issued since the data file was written.
-var tokens = File.Exists(stateFile) ? JsonSerializer.Deserialize<Dictionary<Guid, string>>(File.ReadAllText(stateFile))! : new();
+// Refresh tokens issued since the data file was written; also read on every request.
+Dictionary<Guid, string> Tokens() => File.Exists(stateFile) ? JsonSerializer.Deserialize<Dictionary<Guid, string>>(File.ReadAllText(stateFile))! : new();
 var gate = new object();
 
 async Task<JsonElement?> Body(HttpRequest r)
@@ -61,6 +61,7 @@ api.MapPost("account/refresh_token", async (HttpRequest r) =>
     var u = FindUser(b);
     lock (gate)
     {
+        var tokens = Tokens();
         if (u == null || Str(b, "RefreshToken") != tokens.GetValueOrDefault(u.UserId, u.RefreshToken)) return new { Data = (object?)null };
         tokens[u.UserId] = NewToken();
         File.WriteAllText(stateFile, JsonSerializer.Serialize(tokens));
