@@ -21,8 +21,9 @@ if [ ! -f server.crt ] || [ ! -f server.key ]; then
   rm -f server.csr server.ext
 fi
 
-trusted=/usr/local/share/ca-certificates/obvilio-standin-backend-ca.crt
-if ! cmp -s ca.crt "$trusted"; then cp ca.crt "$trusted" && update-ca-certificates; fi
+# Named by its fingerprint, so the CAs of several checkouts stay trusted side by side.
+trusted=/usr/local/share/ca-certificates/obvilio-standin-$(openssl x509 -noout -fingerprint -sha1 -in ca.crt | tr -dc 'A-F0-9' | cut -c1-16).crt
+[ -f "$trusted" ] || { cp ca.crt "$trusted" && update-ca-certificates; }
 
 [ -z "$(tail -c1 /etc/hosts)" ] || echo >> /etc/hosts
 for h in "${hosts[@]}"; do
