@@ -216,7 +216,7 @@ namespace Microsoft.Maui
             var services = MauiApplication.Current.Services;
             services.GetRequiredService<ILifecycleEventService>()
                 .InvokeEvents<AndroidLifecycle.OnCreate>(nameof(AndroidLifecycle.OnCreate), del => del(this, savedInstanceState));
-            StandIn.Maui.Renderer.CreateWindow(MauiApplication.Current.Application, services);
+            StandIn.Maui.Renderer.CreateWindow(MauiApplication.Current.Application);
         }
     }
 }

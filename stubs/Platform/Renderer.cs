@@ -20,7 +20,7 @@ public static class Renderer
         app.ModalPushed += (_, e) => AttachTree(e.Modal);
     }
 
-    public static void CreateWindow(IApplication application, IServiceProvider services)
+    public static void CreateWindow(IApplication application)
     {
         var window = (Window)application.CreateWindow(new ActivationState(_context));
         AttachTree(window);

@@ -33,6 +33,8 @@ var window = this;
 var location = { reload: function () { __reload(); } };
 Object.defineProperty(location, 'href', { get: function () { return __url(); }, set: function (v) { __navigate(String(v)); } });
 var history = { back: function () { __back(); } };
+// With multiple windows off, a window the script opens loads in this same view.
+window.open = function (u) { if (__canOpenWindows()) location.href = u; return null; };
 var localStorage = {
   getItem: function (k) { return __getItem(String(k)); },
   setItem: function (k, v) { __setItem(String(k), String(v)); },
@@ -96,17 +98,16 @@ function __click(tagName, href, target, className) {
                 Phone.Looper.Dispatch(() => EvaluateJavascript(script, callback));
                 return;
             }
-            string result;
+            string result = "null";
             try
             {
-                var value = Engine.Evaluate(script);
+                var value = Settings.JavaScriptEnabled ? Engine.Evaluate(script) : JsValue.Undefined;
                 result = value.IsUndefined() ? "null" : new Jint.Native.Json.JsonSerializer(Engine).Serialize(value).ToString();
                 result = result == "undefined" ? "null" : result;
             }
             catch (Jint.Runtime.JavaScriptException e)
             {
                 Phone.Show($"web: script error {e.Message}");
-                result = "null";
             }
             Phone.Looper.Dispatch(() => callback?.Invoke(result));
         }
@@ -143,6 +144,7 @@ function __click(tagName, href, target, className) {
             var storage = new KeyValueFile(Path.Combine(Phone.DataFolder, "web_storage_" + Origin().Replace("://", "_").Replace(':', '_') + ".json"));
             var engine = new Engine();
             engine.SetValue("__url", new Func<string>(() => Url));
+            engine.SetValue("__canOpenWindows", new Func<bool>(() => Settings.JavaScriptCanOpenWindowsAutomatically && !Settings.SupportMultipleWindows));
             engine.SetValue("__navigate", new Action<string>(u => Phone.Looper.Dispatch(() => Navigate(u.Contains(':') ? u : new Uri(new Uri(Url), u).ToString()))));
             engine.SetValue("__reload", new Action(() => Phone.Looper.Dispatch(Reload)));
             engine.SetValue("__back", new Action(() => Phone.Looper.Dispatch(GoBack)));
