@@ -75,9 +75,8 @@ void Press(string button)
 
 void Tap(string text)
 {
-    if (Phone.Dialog?.ContainsKey(text) == true)
+    if (Phone.Press(text))
     {
-        Phone.Press(text);
         return;
     }
     var target = CurrentPage()?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.IsVisible && string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
