@@ -15,11 +15,11 @@ public sealed class PhoneRun : IDisposable
     private readonly List<string> _lines = new();
     private int _cursor;
 
-    public string Data { get; } = Directory.CreateTempSubdirectory("phone-").FullName;
+    public string Data { get; }
 
     public PhoneRun(Action<JsonNode> device = null, string domains = null, string url = null, Dictionary<string, string> secureStorage = null, string data = null)
     {
-        Data = data ?? Data;
+        Data = data ?? Directory.CreateTempSubdirectory("phone-").FullName;
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "stubs/device.json")));
         device?.Invoke(settings);
         File.WriteAllText(Path.Combine(Data, "device.json"), settings.ToJsonString());
