@@ -95,7 +95,7 @@ public class MainActivity : MauiAppCompatActivity
                     {
                         var value = task.Result ? "true" : "false";
                         await webView.EvaluateJavaScriptAsync($"localStorage.setItem('biometricsEnabled','{value}')");
-                    });
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             }
             
@@ -112,7 +112,7 @@ public class MainActivity : MauiAppCompatActivity
             {
               
                 string currentUrl = await GetCurrentUrlAsync(webView);
-                await webView.EvaluateJavaScriptAsync("console.log(" + currentUrl + ")");
+                await webView.EvaluateJavaScriptAsync("console.log(" + Newtonsoft.Json.JsonConvert.ToString(currentUrl) + ")");
 
                 if (currentUrl.Equals(GlobalConstants.BaseUrl))
                 {

@@ -16,9 +16,11 @@ namespace DralaRel.Helper
 
         public async Task<string> GetAsync(string url, string token = "")
         {
+            // The Origin header goes with the launch request alone, not onto the shared client.
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
             if (url.Contains("game_9w/launch"))
             {
-                _client.DefaultRequestHeaders.Add("Origin", DralaRel.Models.Constants.GlobalConstants.BaseUrl);
+                request.Headers.Add("Origin", DralaRel.Models.Constants.GlobalConstants.BaseUrl);
             }
             if (_client.BaseAddress == null)
             {
@@ -29,7 +31,7 @@ namespace DralaRel.Helper
                 _client.DefaultRequestHeaders.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
-            var response = await _client.GetAsync(url);
+            var response = await _client.SendAsync(request);
             var content = await response.Content.ReadAsStringAsync();
             return content;
         }

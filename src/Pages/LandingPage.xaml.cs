@@ -10,6 +10,7 @@ public partial class LandingPage : ContentPage
 {
 	private readonly bool _launchedViaIntent;
 	private readonly DeviceService _deviceService = new();
+	private bool _hasNavigated;
 	public LandingPage(bool launchedViaIntent = false)
 	{
         InitializeComponent();
@@ -18,6 +19,11 @@ public partial class LandingPage : ContentPage
 
     protected override async void OnAppearing()
     {
+        if (_hasNavigated)
+        {
+            return;
+        }
+        _hasNavigated = true;
         if (_deviceService.IsDeviceConnectToInternet())
         {
 			await Navigation.PushAsync(new Pages.BiometricsLogin(_launchedViaIntent));

@@ -6,6 +6,7 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using DralaRel.Models.Constants;
 using DralaRel.Platforms.Android.Helper.Implementation;
+using Newtonsoft.Json;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -37,6 +38,8 @@ namespace DralaRel.Pages
 
         protected override async void OnAppearing()
         {
+            Obvilio.Navigating -= OnNavigating;
+            Obvilio.Navigated -= OnNavigated;
             Obvilio.Navigating += OnNavigating;
             Obvilio.Navigated += OnNavigated;
 
@@ -62,6 +65,7 @@ namespace DralaRel.Pages
                 }
                 else if (_isAuthenticated && !string.IsNullOrEmpty(_userId))
                 {
+                    await Task.Delay(1000);
                     await SetToLocalStorage();
                 }
 
@@ -113,7 +117,7 @@ namespace DralaRel.Pages
 			// Check if the URL domain is not the base URL and is within the allowed domain
 			
 
-            if (new Uri(baseUrl).ToString() !=  GlobalConstants.BaseUrl && WebDomains.LoadWebDomain().Any(x => new Uri(x.DomainUrl).ToString().Equals(new Uri(baseUrl).ToString()))) 
+            if (baseUrl != string.Empty && new Uri(baseUrl).ToString() !=  GlobalConstants.BaseUrl && WebDomains.LoadWebDomain().Any(x => new Uri(x.DomainUrl).ToString().Equals(new Uri(baseUrl).ToString()))) 
             {
 				e.Cancel = true;
 
@@ -201,9 +205,9 @@ namespace DralaRel.Pages
 				baseUrl = uri.GetLeftPart(UriPartial.Authority);
 
 				// Check if the URL domain is not the base URL and is within the allowed domain
-				if (new Uri(baseUrl).ToString() != GlobalConstants.BaseUrl && WebDomains.LoadWebDomain().Any(x => new Uri(x.DomainUrl).ToString().Equals(new Uri(baseUrl).ToString())))
+				if (baseUrl != string.Empty && new Uri(baseUrl).ToString() != GlobalConstants.BaseUrl && WebDomains.LoadWebDomain().Any(x => new Uri(x.DomainUrl).ToString().Equals(new Uri(baseUrl).ToString())))
 				{
-					targetUrl = new Uri(new Uri(GlobalConstants.BaseUrl), uri.AbsolutePath).ToString();
+					targetUrl = new Uri(new Uri(GlobalConstants.BaseUrl), uri.PathAndQuery).ToString();
 				}
 
 				await Launcher.OpenAsync(targetUrl);
@@ -241,12 +245,12 @@ namespace DralaRel.Pages
 
             var populateDataTasks = new[]
             {
-                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('username', '\"" + username + "\"');"),
-                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('userId', '\"" + userId + "\"');"),
-                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('providerUserId', '\"" + providerUserId + "\"');"),
+                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('username', " + JsonConvert.ToString(JsonConvert.ToString(username)) + ");"),
+                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('userId', " + JsonConvert.ToString(JsonConvert.ToString(userId)) + ");"),
+                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('providerUserId', " + JsonConvert.ToString(JsonConvert.ToString(providerUserId)) + ");"),
                 Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('isUserLoggedIn', 'true');"),
-                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('refreshToken', '\"" + refreshToken + "\"');"),
-                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('token', '\"" + token + "\"');"),
+                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('refreshToken', " + JsonConvert.ToString(JsonConvert.ToString(refreshToken)) + ");"),
+                Obvilio.EvaluateJavaScriptAsync("localStorage.setItem('token', " + JsonConvert.ToString(JsonConvert.ToString(token)) + ");"),
                 Obvilio.EvaluateJavaScriptAsync("window.location.reload()")
             };
             await Task.WhenAll(populateDataTasks);
@@ -298,7 +302,7 @@ namespace DralaRel.Pages
             });
         }
 
-        private static string CleanData(string value) => value.Replace("\\\"", "").Replace("\\", "");
+        private static string CleanData(string value) => (value ?? string.Empty).Replace("\\\"", "").Replace("\\", "");
 
         private static bool IsSiteUrl(string url)
         {

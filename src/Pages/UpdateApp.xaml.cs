@@ -29,8 +29,8 @@ public partial class UpdateApp : ContentPage
                 ProgressText.IsVisible = true;
                 ProgressText.Text = "0%";
 
-                var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync(latestApk, HttpCompletionOption.ResponseHeadersRead);
+                using var httpClient = new HttpClient();
+                using var response = await httpClient.GetAsync(latestApk, HttpCompletionOption.ResponseHeadersRead);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -82,8 +82,12 @@ public partial class UpdateApp : ContentPage
                 ApkInstaller.Install(filePath);
             }catch(Exception ex)
             {
-                await DisplayAlert("Update Failed", "Something went wrong. Please check your internet connection or try again later.", "Exit");
-                Microsoft.Maui.Controls.Application.Current!.Quit();
+                // The download resumes off the UI thread, where no alert can be shown.
+                await MainThread.InvokeOnMainThreadAsync(async () =>
+                {
+                    await DisplayAlert("Update Failed", "Something went wrong. Please check your internet connection or try again later.", "Exit");
+                    Microsoft.Maui.Controls.Application.Current!.Quit();
+                });
                 return;
             }
                 

@@ -84,6 +84,11 @@ public static class Renderer
 
     private static Task<bool> ShowAlert(Page page, AlertArguments alert)
     {
+        if (!Phone.Looper.IsOnThread)
+        {
+            // As Android's dialogs: they are built on the UI thread only.
+            throw new Java.Lang.Exception("Can't create handler inside thread that has not called Looper.prepare()");
+        }
         var answer = new TaskCompletionSource<bool>();
         var buttons = new Dictionary<string, Action>();
         if (alert.Accept != null)

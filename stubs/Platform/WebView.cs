@@ -1,6 +1,7 @@
 // Stand-in for Android's WebView (Android.Webkit) and for the Android flavour of MAUI's WebViewHandler whose
 // platform view it is. Pages are not fetched or drawn: the view keeps the URL, the history and each site's
 // localStorage (in the phone's data folder), and runs the page's scripts with Jint against a small window.
+// As on Android, its methods must be called on the UI thread, and a page loads a moment after it is asked for.
 using Jint;
 using Jint.Native;
 using Microsoft.Maui.Handlers;
@@ -56,6 +57,7 @@ function __click(tagName, href, target, className) {
         private int _index = -1;
         private Engine _engine;
         private WebViewClient _client = new();
+        private Task _loading = Task.CompletedTask;
 
         public WebSettings Settings { get; } = new();
 
@@ -95,8 +97,7 @@ function __click(tagName, href, target, className) {
         {
             if (!Phone.Looper.IsOnThread)
             {
-                Phone.Looper.Dispatch(() => EvaluateJavascript(script, callback));
-                return;
+                throw new Java.Lang.Exception($"A WebView method was called on thread '{Thread.CurrentThread.Name}'. All WebView methods must be called on the same thread.");
             }
             string result = "null";
             try
@@ -116,14 +117,18 @@ function __click(tagName, href, target, className) {
         public void Click(string tagName, string href, string target, string className) =>
             Engine.Invoke("__click", tagName, href ?? "", target ?? "", className ?? "");
 
+        /// <summary>The new page is fetched first, in the order asked for: until it loads, scripts still run in the current one.</summary>
         public void Navigate(string url)
         {
             if (!_client.ShouldOverrideUrlLoading(this, url))
             {
-                _history.RemoveRange(_index + 1, _history.Count - _index - 1);
-                _history.Add(url);
-                _index++;
-                Load(url, true);
+                _loading = Task.WhenAll(_loading, Task.Delay(200)).ContinueWith(_ => Phone.Looper.Dispatch(() =>
+                {
+                    _history.RemoveRange(_index + 1, _history.Count - _index - 1);
+                    _history.Add(url);
+                    _index++;
+                    Load(url, true);
+                }));
             }
         }
 

@@ -131,6 +131,7 @@ public static class Backend
 {
     private static readonly string Folder = Directory.CreateTempSubdirectory("backend-").FullName;
     private static readonly string DataFile = Path.Combine(Folder, "data.json");
+    public static readonly string Files = Path.Combine(Folder, "files");
     private static readonly Process Server = Start();
 
     public static JsonNode Data
@@ -158,10 +159,11 @@ public static class Backend
     private static Process Start()
     {
         File.Copy(Path.Combine(PhoneRun.Root, "stubs/Backend/data.json"), DataFile);
+        File.Copy(Path.Combine(PhoneRun.Root, "stubs/Backend/files/Obvilio.apk"), Path.Combine(Directory.CreateDirectory(Files).FullName, "Obvilio.apk"));
         var backend = Path.Combine(PhoneRun.Root, "stubs/Backend");
         var dll = Directory.GetFiles(Path.Combine(backend, "bin"), "Backend.dll", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTimeUtc).Last();
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { dll, "--contentRoot", backend, "--DataFile", DataFile, "--RecordsDir", Path.Combine(Folder, "records") })
+        foreach (var arg in new[] { dll, "--contentRoot", backend, "--DataFile", DataFile, "--FilesDir", Files, "--RecordsDir", Path.Combine(Folder, "records") })
         {
             start.ArgumentList.Add(arg);
         }

@@ -79,6 +79,21 @@ public class StartUpFlowTests
     }
 
     [Fact]
+    public void A_download_that_fails_midway_on_a_full_disk_alerts_Update_Failed_and_then_quits()
+    {
+        File.WriteAllBytes(Path.Combine(Backend.Files, "Large.apk"), new byte[1 << 20]);
+        Backend.Reset(data => { data["LatestVersion"] = "9.0.0"; data["UpdateFile"] = "Large.apk"; });
+        using var phone = new PhoneRun();
+        File.CreateSymbolicLink(Path.Combine(Directory.CreateDirectory(Path.Combine(phone.Data, "cache")).FullName, "Obvilio.apk"), "/dev/full");
+
+        phone.Expect("modal: UpdateApp");
+        phone.Send("tap Update Now");
+        phone.Expect("alert: Update Failed");
+        phone.Send("tap Exit");
+        phone.Expect("exit: 0");
+    }
+
+    [Fact]
     public void The_first_launch_posts_App_Installed_and_the_push_token_and_later_launches_the_statistics_update()
     {
         Backend.Reset();
@@ -131,6 +146,7 @@ public class StartUpFlowTests
 
         phone.Send("finger ok");
         phone.Expect("page: MainPage");
+        phone.Expect("web: https://www.portal.example/");
         phone.Expect("web: https://www.portal.example/");
         phone.Send("js localStorage.getItem('token')");
 

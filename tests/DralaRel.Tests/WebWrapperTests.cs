@@ -53,6 +53,17 @@ public class WebWrapperTests
     }
 
     [Fact]
+    public void A_link_with_no_host_such_as_tel_is_loaded_without_a_crash()
+    {
+        using var phone = OnMainPage();
+
+        phone.Send("link tel:+911234567890");
+
+        phone.Expect("web: tel:+911234567890");
+        Assert.False(phone.Shows("crashlytics", 1));
+    }
+
+    [Fact]
     public void Logout_on_another_site_comes_back_to_BaseUrl()
     {
         using var phone = OnMainPage();
@@ -83,8 +94,8 @@ public class WebWrapperTests
     {
         using var phone = OnMainPage();
 
-        phone.Send("link https://www.3portal.example/promo _blank");
-        phone.Expect("launcher: opened https://www.portal.example/promo in the browser");
+        phone.Send("link https://www.3portal.example/promo?id=7 _blank");
+        phone.Expect("launcher: opened https://www.portal.example/promo?id=7 in the browser");
         phone.Send("link https://www.portal.example/files/app.apk");
         phone.Expect("launcher: opened https://www.portal.example/files/app.apk in the browser");
         phone.Send("button save-img");
@@ -98,10 +109,10 @@ public class WebWrapperTests
     {
         using var phone = OnMainPage();
 
-        phone.Send(Login);
+        phone.Send(Login.Replace("localStorage.setItem('providerUserId','\"p1\"'); ", ""));
 
         Assert.Equal("3f2a8c1e-5b7d-4e9a-9c21-0d6f4b8a7e11", phone.SecureStorage("userId", 8));
-        Assert.Equal("site-token", phone.SecureStorage("token"));
+        Assert.Equal("site-token", phone.SecureStorage("token", 2));
         Assert.Equal("demo", phone.SecureStorage("userName"));
     }
 

@@ -47,6 +47,7 @@ namespace DralaRel.Platforms.Android
             catch (Exception e)
             {
                 Console.WriteLine("Error installing APK: " + e.Message);
+                throw;
             }
         }
     }

@@ -10,7 +10,7 @@ namespace DralaRel.Platforms.Android.Services
     {
         public async Task<string> DownloadApkAsync(string apkUrl)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             byte[] apkBytes = await client.GetByteArrayAsync(apkUrl);
             string fileName = "Obvilio.apk";
             string filePath = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, fileName);

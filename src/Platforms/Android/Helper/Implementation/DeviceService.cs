@@ -90,8 +90,9 @@ namespace DralaRel.Platforms.Android.Helper.Implementation
         {
             if (Screenshot.Default.IsCaptureSupported)
             {
-                // Request storage write permission
-                var status = await Permissions.RequestAsync<Permissions.StorageWrite>();
+                // Request storage write permission; from Android 11 the app writes its own images to
+                // Pictures without it, and from Android 13 it is never granted.
+                var status = (int)Build.VERSION.SdkInt >= 30 ? PermissionStatus.Granted : await Permissions.RequestAsync<Permissions.StorageWrite>();
                 if (status != PermissionStatus.Granted)
                 {
                     // Show toast indicating permission is required
