@@ -18,7 +18,7 @@ namespace DralaRel.Helper
         {
             // The Origin header goes with the launch request alone, not onto the shared client.
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            if (url.Contains("game_9w/launch"))
+            if (url.Contains(DralaRel.Models.Constants.GlobalConstants.ExchangeApiUrl))
             {
                 request.Headers.Add("Origin", DralaRel.Models.Constants.GlobalConstants.BaseUrl);
             }

@@ -47,7 +47,7 @@ public partial class BiometricsLogin : ContentPage
         var domainUri = new Uri(domainModel.DomainUrl);
         GlobalConstants.BaseUrl = domainUri.AbsoluteUri;
         var parts = domainUri.Host.Split(".");
-        GlobalConstants.ApiUrl = string.Join(".", new[] { "https://apiv1", parts[parts.Length - 2], parts[parts.Length - 1] }) + "/api";
+        GlobalConstants.ApiUrl = string.Join(".", new[] { GlobalConstants.ApiPrefix, parts[parts.Length - 2], parts[parts.Length - 1] }) + "/api";
         //check for latest app version before doing anything
         if (await CheckAppVersion())
             return;
@@ -68,7 +68,7 @@ public partial class BiometricsLogin : ContentPage
                 Platform = "Android"
             };
             // Fire-and-forget; a failed analytics post never blocks sign-in.
-            _apiHelper.PostAsync("app/app_analytics/insert", JsonConvert.SerializeObject(analyticsRequest), "");
+            _apiHelper.PostAsync(GlobalConstants.InsertAppAnalytics, JsonConvert.SerializeObject(analyticsRequest), "");
         }
         else
         {
@@ -76,7 +76,7 @@ public partial class BiometricsLogin : ContentPage
             {
                 DeviceId = _deviceService.GetDeviceId()
             };
-            _apiHelper.PostAsync("app/users_statistics/update", JsonConvert.SerializeObject(statisticsRequest), "");
+            _apiHelper.PostAsync(GlobalConstants.UpdateAppUserStatistics, JsonConvert.SerializeObject(statisticsRequest), "");
         }
         #endregion
 
@@ -128,14 +128,14 @@ public partial class BiometricsLogin : ContentPage
             DeviceId = deviceId,
             DeviceToken = token
         };
-        await _apiHelper.PostAsync("app/device_token/insert", JsonConvert.SerializeObject(request), "");
+        await _apiHelper.PostAsync(GlobalConstants.InsertAppDeviceToken, JsonConvert.SerializeObject(request), "");
     }
 
     private async Task<bool> IsUserBiometricsEnabledAsync(string userId)
     {
         // Throws FormatException if the stored userId is not a valid GUID.
         var request = new CheckBiometricsEnabledRequest { UserId = new Guid(userId) };
-        var poResponse = await _apiHelper.PostAsync("users/check_biometrics_enabled", JsonConvert.SerializeObject(request), "");
+        var poResponse = await _apiHelper.PostAsync(GlobalConstants.CheckUserBiometricsEnabled, JsonConvert.SerializeObject(request), "");
         if (poResponse != null)
         {
             var responseData = JsonConvert.DeserializeObject<CheckBiometricsEnabledResponse>(poResponse);
@@ -153,7 +153,7 @@ public partial class BiometricsLogin : ContentPage
         var accessToken = await SecureStorage.GetAsync("token") ?? string.Empty;
         var refreshToken = await SecureStorage.GetAsync("refreshToken") ?? string.Empty;
         var refreshRequest = new RefreshTokenRequest { UserId = new Guid(userId), RefreshToken = refreshToken, ExpiredToken = accessToken };
-        var refreshResponse = await _apiHelper.PostAsync("account/refresh_token", JsonConvert.SerializeObject(refreshRequest), "");
+        var refreshResponse = await _apiHelper.PostAsync(GlobalConstants.RefreshToken, JsonConvert.SerializeObject(refreshRequest), "");
 
         if (refreshResponse != null)
         {
@@ -196,7 +196,7 @@ public partial class BiometricsLogin : ContentPage
         {
             CurrentAppVersion = AppInfo.VersionString
         };
-        var response = await _apiHelper.PostAsync("app/check_latest_app_version", JsonConvert.SerializeObject(checkAppRequest), "");
+        var response = await _apiHelper.PostAsync(GlobalConstants.CheckLatestAppVersion, JsonConvert.SerializeObject(checkAppRequest), "");
         if (response != null)
         {
             var appVersion = JsonConvert.DeserializeObject<AppVersionResponse>(response);

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using Firebase.Crashlytics;
 using DralaRel.Helper;
+using DralaRel.Models.Constants;
 using DralaRel.Models.Request;
 
 namespace DralaRel.Services.Implementations;
@@ -23,7 +24,7 @@ public class CrashlyticsService
     {
         try
         {
-            await _apiHelper.PostAsync("app/crash_report/log", Newtonsoft.Json.JsonConvert.SerializeObject(request), "");
+            await _apiHelper.PostAsync(GlobalConstants.LogCrashReport, Newtonsoft.Json.JsonConvert.SerializeObject(request), "");
         }
         catch (Exception e)
         {
