@@ -84,7 +84,7 @@ namespace Android.OS
 {
     public class Bundle : Java.Lang.Object { }
 
-    public enum BuildVersionCodes { }
+    public enum BuildVersionCodes { M = 23, O = 26, R = 30 }
 
     public static class Build
     {

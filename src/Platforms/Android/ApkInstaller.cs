@@ -27,7 +27,7 @@ namespace DralaRel.Platforms.Android
                     jfile);
 
                 // Check if device is running Android O or later, and if permission is required
-                if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26 && !context.PackageManager.CanRequestPackageInstalls())
+                if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.O && !context.PackageManager.CanRequestPackageInstalls())
                 {
                     // Request permission if not granted
                     Intent permissionIntent = new Intent(Settings.ActionManageUnknownAppSources);

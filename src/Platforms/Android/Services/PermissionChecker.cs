@@ -8,7 +8,7 @@ namespace DralaRel.Platforms.Android.Services
         public static bool IsInstallPermissionGranted()
         {
             Context context = global::Android.App.Application.Context;
-            return (int)global::Android.OS.Build.VERSION.SdkInt < 26 || context.PackageManager.CanRequestPackageInstalls();
+            return global::Android.OS.Build.VERSION.SdkInt < global::Android.OS.BuildVersionCodes.O || context.PackageManager.CanRequestPackageInstalls();
         }
 
         public static void RequestInstallPermission()

@@ -49,7 +49,7 @@ namespace DralaRel.Platforms.Android.Helper.Implementation
         {
             var keyguardManager = (KeyguardManager)Application.Context.GetSystemService(Context.KeyguardService);
 
-            if (keyguardManager != null && (int)Build.VERSION.SdkInt >= 23)
+            if (keyguardManager != null && Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 return keyguardManager.IsDeviceSecure;
             }
@@ -92,7 +92,7 @@ namespace DralaRel.Platforms.Android.Helper.Implementation
             {
                 // Request storage write permission; from Android 11 the app writes its own images to
                 // Pictures without it, and from Android 13 it is never granted.
-                var status = (int)Build.VERSION.SdkInt >= 30 ? PermissionStatus.Granted : await Permissions.RequestAsync<Permissions.StorageWrite>();
+                var status = Build.VERSION.SdkInt >= BuildVersionCodes.R ? PermissionStatus.Granted : await Permissions.RequestAsync<Permissions.StorageWrite>();
                 if (status != PermissionStatus.Granted)
                 {
                     // Show toast indicating permission is required
