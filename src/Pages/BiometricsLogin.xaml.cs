@@ -135,10 +135,10 @@ public partial class BiometricsLogin : ContentPage
     {
         // Throws FormatException if the stored userId is not a valid GUID.
         var request = new CheckBiometricsEnabledRequest { UserId = new Guid(userId) };
-        var poResponse = await _apiHelper.PostAsync(GlobalConstants.CheckUserBiometricsEnabled, JsonConvert.SerializeObject(request), "");
-        if (poResponse != null)
+        var response = await _apiHelper.PostAsync(GlobalConstants.CheckUserBiometricsEnabled, JsonConvert.SerializeObject(request), "");
+        if (response != null)
         {
-            var responseData = JsonConvert.DeserializeObject<CheckBiometricsEnabledResponse>(poResponse);
+            var responseData = JsonConvert.DeserializeObject<CheckBiometricsEnabledResponse>(response);
             // A null response or any missing field counts as disabled.
             return responseData?.Data?.IsBiometricsEnabled ?? false;
         }

@@ -25,12 +25,12 @@ namespace DralaRel.Pages
         private readonly string _userId;
         private bool _launchViaIntent = false;
 
-        public MainPage(bool isFirstNaviagting = false, bool isAuthenticated = false, bool resetStorage = false, string userId = null, bool launchViaIntent = false)
+        public MainPage(bool isFirstNavigating = false, bool isAuthenticated = false, bool resetStorage = false, string userId = null, bool launchViaIntent = false)
         {
             InitializeComponent();
             _isAuthenticated = isAuthenticated;
             _resetStorage = resetStorage;
-            _isFirstNavigating = isFirstNaviagting;
+            _isFirstNavigating = isFirstNavigating;
             _deviceService = new DeviceService();
             _userId = userId;
             _launchViaIntent = launchViaIntent;
@@ -48,8 +48,8 @@ namespace DralaRel.Pages
             bool shouldBackgroundWorkerStart = false;
             var savedUrl = Preferences.Get("LaunchedFromWebUrl", null);
 
-            var urlTest = !string.IsNullOrEmpty(savedUrl) && _launchViaIntent && IsSiteUrl(savedUrl) ? savedUrl : GlobalConstants.BaseUrl;
-            Obvilio.Source = new UrlWebViewSource { Url = urlTest };
+            var startUrl = !string.IsNullOrEmpty(savedUrl) && _launchViaIntent && IsSiteUrl(savedUrl) ? savedUrl : GlobalConstants.BaseUrl;
+            Obvilio.Source = new UrlWebViewSource { Url = startUrl };
 
             Preferences.Remove("LaunchedFromWebUrl");
 
