@@ -299,10 +299,9 @@ public class MainActivity : MauiAppCompatActivity
     {
         if (OperatingSystem.IsAndroidVersionAtLeast(26))
         {
-            NotificationChannel channel;
             var channelId = $"{PackageName}.hidden";
             var notificationManager = (NotificationManager)GetSystemService(NotificationService);
-                channel = new NotificationChannel(channelId, "Hidden Channel", NotificationImportance.None)
+                var channel = new NotificationChannel(channelId, "Hidden Channel", NotificationImportance.None)
                     { LockscreenVisibility = NotificationVisibility.Secret };
                 notificationManager.CreateNotificationChannel(channel);
             
