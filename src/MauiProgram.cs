@@ -28,9 +28,9 @@ public static class MauiProgram
                     events.AddAndroid(android => android.OnCreate((activity, _) => 
                     FirebaseApp.InitializeApp(activity)));
 
-                }).ConfigureMauiHandlers(x =>
+                }).ConfigureMauiHandlers(handlers =>
 				{
-					x.AddHandler<Microsoft.Maui.Controls.WebView, AndroidWebViewHandler>();
+					handlers.AddHandler<Microsoft.Maui.Controls.WebView, AndroidWebViewHandler>();
 				});
 			
 			builder.Services.AddSingleton<HttpClient>();
